@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 using Platform.DocumentImages.App.IntegrationTests.Viewer.Models;
 
 namespace Platform.DocumentImages.App.IntegrationTests.Viewer.Services;
@@ -21,6 +22,7 @@ public class FileService : IFileService
     private readonly JsonSerializerSettings _serializerSettings = new()
     {
         Formatting = Formatting.Indented,
+        ContractResolver = new CamelCasePropertyNamesContractResolver(),
         NullValueHandling = NullValueHandling.Ignore // Don't include null properties
     };
     
