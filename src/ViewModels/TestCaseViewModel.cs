@@ -47,6 +47,7 @@ public partial class TestCaseViewModel : ViewModelBase
     private string _editingExpectedOutput;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsTestNotRunning))]
     private bool _isTestRunning;
 
     [ObservableProperty]
