@@ -63,7 +63,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Stages.Clear();
         if (testFile.Stages?.Validation != null) Stages.Add(CreateStage("Validation", testFile.Stages.Validation));
         if (testFile.Stages?.Extraction != null) Stages.Add(CreateStage("Extraction", testFile.Stages.Extraction));
-        Saved();
+        AfterLoadOrSave();
     }
 
     [RelayCommand(CanExecute = nameof(CanSave))]
@@ -85,7 +85,7 @@ public partial class MainWindowViewModel : ViewModelBase
             Message = ex.Message;
             return;
         }
-        Saved();
+        AfterLoadOrSave();
     }
 
     private StageViewModel CreateStage(string name, StageModel model) =>
@@ -94,7 +94,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// Clears the unsaved mark and lets every case's status icon follow its stage's Version.
     /// </summary>
-    private void Saved()
+    private void AfterLoadOrSave()
     {
         HasUnsavedChanges = false;
         Message = null;
