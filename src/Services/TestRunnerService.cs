@@ -70,31 +70,31 @@ public class TestRunnerService : ITestRunnerService
              return new TestRunResult(false, "Missing Model name in Stage definition.");
         }
 
-        // Convert string OutputSchema from ViewModel to OpenApiSchema object for PromptConfiguration
-        OpenApiSchema? schemaObject = stageVm.OutputSchema == null ? null : JsonConvert.DeserializeObject<OpenApiSchema>(stageVm.OutputSchema);
-
-        // 1. Prepare PromptConfiguration and Command
-        var promptConfig = new PromptConfiguration
-        {
-            SystemInstruction = stageVm.SystemInstruction,
-            Prompt = stageVm.Prompt, 
-            Temperature = stageVm.Temperature, // Use Temperature from StageViewModel
-            OutputSchema = schemaObject, // Pass the deserialized schema object
-            Model = stageVm.Model 
-        };
-
-        // Each run gets a fresh LocalityId. Image bytes are null, so the handler works from the
-        // URL.
-        var command = new Command(
-            Guid.NewGuid(), // LocalityId - a generated Guid
-            null, // ImageContent - Using URL instead
-            testCaseVm.InputImageUrl, // Pass the URL
-            promptConfig, // Pass the configuration bundle
-            promptType
-        );
-
         try
         {
+            // Convert string OutputSchema from ViewModel to OpenApiSchema object for PromptConfiguration
+            OpenApiSchema? schemaObject = stageVm.OutputSchema == null ? null : JsonConvert.DeserializeObject<OpenApiSchema>(stageVm.OutputSchema);
+
+            // 1. Prepare PromptConfiguration and Command
+            var promptConfig = new PromptConfiguration
+            {
+                SystemInstruction = stageVm.SystemInstruction,
+                Prompt = stageVm.Prompt, 
+                Temperature = stageVm.Temperature, // Use Temperature from StageViewModel
+                OutputSchema = schemaObject, // Pass the deserialized schema object
+                Model = stageVm.Model 
+            };
+
+            // Each run gets a fresh LocalityId. Image bytes are null, so the handler works from the
+            // URL.
+            var command = new Command(
+                Guid.NewGuid(), // LocalityId - a generated Guid
+                null, // ImageContent - Using URL instead
+                testCaseVm.InputImageUrl, // Pass the URL
+                promptConfig, // Pass the configuration bundle
+                promptType
+            );
+
             // 2. Execute via MediatR
             var promptResult = await _mediator.Send(command);
 

@@ -124,6 +124,7 @@ public partial class TestCaseViewModel : ViewModelBase
             if (SetProperty(_model.InputImageUrl, value, _model, (m, v) => m.InputImageUrl = v))
             {
                 ResetTestStatus();
+                RunTestCommand.NotifyCanExecuteChanged(); // CanRunTest reads the URL
                 // Failures are caught inside LoadImageAsync, so the unawaited task does not throw
                 // here.
                 LoadImageAsync(); // Fire and forget

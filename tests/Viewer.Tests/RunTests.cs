@@ -32,7 +32,11 @@ public class RunTests
     public async Task RunRecordsTheResultAndTheStatusFollowsTheVersion()
     {
         using var server = new PngServer("{\"isValid\": true}");
-        var testCase = await OpenCaseAsync("validation", server.Url, ["{\"isValid\": true}"]);
+        var testCase = await OpenCaseAsync("validation", "", ["{\"isValid\": true}"]);
+        var runEnabledChanged = false;
+        testCase.RunTestCommand.CanExecuteChanged += (_, _) => runEnabledChanged = true;
+        testCase.InputImageUrl = server.Url;
+        Assert.True(runEnabledChanged && testCase.RunTestCommand.CanExecute(null));
 
         await testCase.RunTestCommand.ExecuteAsync(null);
         Assert.Equal("Test Passed!", testCase.TestResultMessage);
