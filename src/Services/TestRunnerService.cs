@@ -47,7 +47,6 @@ public class TestRunnerService : ITestRunnerService
         _mediator = mediator;
     }
 
-    // --- New MediatR-based Test Runner ---
     public async Task<TestRunResult> RunTestAsync(
         TestCaseViewModel testCaseVm, 
         StageViewModel stageVm,
@@ -75,7 +74,7 @@ public class TestRunnerService : ITestRunnerService
             // Convert string OutputSchema from ViewModel to OpenApiSchema object for PromptConfiguration
             OpenApiSchema? schemaObject = stageVm.OutputSchema == null ? null : JsonConvert.DeserializeObject<OpenApiSchema>(stageVm.OutputSchema);
 
-            // 1. Prepare PromptConfiguration and Command
+            // Prepare PromptConfiguration and Command
             var promptConfig = new PromptConfiguration
             {
                 SystemInstruction = stageVm.SystemInstruction,
@@ -95,7 +94,7 @@ public class TestRunnerService : ITestRunnerService
                 promptType
             );
 
-            // 2. Execute via MediatR
+            // Execute via MediatR
             var promptResult = await _mediator.Send(command);
 
             // On failure, the handler's Content is used as the error text when present.
@@ -105,7 +104,7 @@ public class TestRunnerService : ITestRunnerService
                 return new TestRunResult(false, promptResult.Content ?? "Vertex AI returned empty content or unspecified error.", promptResult.Content);
             }
 
-            // 4. Compare Output
+            // Compare Output
             var actualOutputJson = promptResult.Content;
             
             // Try to extract JSON from markdown code block if present
@@ -149,7 +148,7 @@ public class TestRunnerService : ITestRunnerService
                         NormalizeNumbersInJToken(expectedToken); // Call normalization
                         // Validation compares only isValid. Every other prompt type uses the
                         // extraction field rules.
-                        if (promptType == Platform.DocumentImages.VertexAi.Common.PromptType.Validation)
+                        if (promptType == PromptType.Validation)
                         {
                             singleResult = CompareValidationFields(expectedToken, actualToken);
                             if (!singleResult && firstReportedError == null) 
@@ -264,23 +263,22 @@ public class TestRunnerService : ITestRunnerService
                 {
                     var expectedItem = expectedItems[i];
                     var actualItem = actualItems[i];
-                    var itemIndex = i; // Capture index for error message
 
-                    // Compare item fields (use helper for potential porosity in quantity/price/totalModifier)
-                    CompareDecimalField(expectedItem, actualItem, "total", errors, itemIndex);
+                    // Compare item fields
+                    CompareDecimalField(expectedItem, actualItem, "total", errors, i);
 
                     // Compare price/quantity only if expected has them (less strict check)
                     if (expectedItem["price"] != null)
-                        CompareDecimalField(expectedItem, actualItem, "price", errors, itemIndex);
+                        CompareDecimalField(expectedItem, actualItem, "price", errors, i);
                     
                     // Item total is always checked. Price, quantity and totalModifier are checked
                     // only when the expected item has them.
                     if (expectedItem["quantity"] != null)
-                         CompareDecimalField(expectedItem, actualItem, "quantity", errors, itemIndex); // Helper handles 1 vs null
+                         CompareDecimalField(expectedItem, actualItem, "quantity", errors, i); // Helper handles 1 vs null
 
                     // Compare totalModifier only if expected has it
                     if (expectedItem["totalModifier"] != null)
-                        CompareDecimalField(expectedItem, actualItem, "totalModifier", errors, itemIndex);
+                        CompareDecimalField(expectedItem, actualItem, "totalModifier", errors, i);
                 }
             }
         }
