@@ -12,7 +12,7 @@ namespace Platform.DocumentImages.App.IntegrationTests.Viewer.ViewModels
     {
         private readonly IServiceProvider _serviceProvider;
         private StageModel _model; // Reference to the underlying model part
-        private Action _setDirtyAction; // Callback from parent TestFileViewModel
+        private Action _setDirtyAction; // Callback from parent MainWindowViewModel
         private MainWindowViewModel _mainWindowViewModel;
         private bool _isStructurallyDirty = false; // Flag for stage-level changes needing version increment
 
@@ -66,7 +66,7 @@ namespace Platform.DocumentImages.App.IntegrationTests.Viewer.ViewModels
 
         public string? OutputSchema
         {
-            get => _model.OutputSchema?.ToString(Newtonsoft.Json.Formatting.Indented);
+            get => _model.OutputSchema?.ToString(Formatting.Indented);
             set
             {
                 // Stays null for blank or unparsable text, so either input clears the schema.
@@ -147,7 +147,7 @@ namespace Platform.DocumentImages.App.IntegrationTests.Viewer.ViewModels
             // Model and Name are set via Initialize
         }
 
-        // Initialization method called by TestFileViewModel
+        // Initialization method called by MainWindowViewModel
         public StageViewModel Initialize(string name, StageModel model, Action setDirtyAction, MainWindowViewModel mainWindowViewModel)
         {
             Name = name;

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
             var panel = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                Spacing = 5d
+                Spacing = 5
             };
             panel.Children.Add(status);
             panel.Children.Add(name);
